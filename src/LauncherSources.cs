@@ -225,7 +225,9 @@ namespace TorbeFen
             if (index >= 0 && index < _store.Accounts.Count)
             {
                 _store.Accounts.RemoveAt(index);
-                // Only clamps an ActiveIndex left past the end. An empty list gives -1.
+                // Removing an account before the selection shifts it down, so the same account stays
+                // selected; an ActiveIndex left past the end is clamped. An empty list gives -1.
+                if (index < _store.ActiveIndex) _store.ActiveIndex--;
                 if (_store.ActiveIndex >= _store.Accounts.Count)
                     _store.ActiveIndex = _store.Accounts.Count - 1;
                 SaveStore();
@@ -413,7 +415,7 @@ namespace TorbeFen
         }
     }
 
-    public class App : Application
+    public partial class App : Application
     {
         public override void Initialize() => AvaloniaXamlLoader.Load(this);
 

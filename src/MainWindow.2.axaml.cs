@@ -20,7 +20,6 @@ using CmlLib.Core;
 using CmlLib.Core.Auth;
 using CmlLib.Core.Auth.Microsoft;
 using CmlLib.Core.ProcessBuilder;
-using MsBox.Avalonia.Enums;
 using XboxAuthNet.Game;
 
 namespace TorbeFen;
@@ -81,11 +80,12 @@ public partial class MainWindow : Window
         try
         {
             using var httpClient = new System.Net.Http.HttpClient() { Timeout = TimeSpan.FromSeconds(5) };
-            var json = await httpClient.GetStringAsync("http://203.0.113.10:8081/client_changelog.json");
+            var json = await httpClient.GetStringAsync($"http://{SettingsManager.Current.ServerAddress}:8081/client_changelog.json");
 
             using var doc = System.Text.Json.JsonDocument.Parse(json);
             
-            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            // Awaited so the document is still alive while the UI thread reads it.
+            await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
             {
                 ChangelogListPanel.Children.Clear();
 
@@ -115,6 +115,7 @@ public partial class MainWindow : Window
 
                     var header = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
                     var verText = entry.TryGetProperty("version", out var verEl) ? verEl.GetString() : "Unknown";
+                    if (IsNewerThanLauncher(verText)) ShowUpdateRequired();
                     var versionText = new TextBlock
                     {
                         Text = $"Version {verText}",
@@ -264,7 +265,7 @@ public partial class MainWindow : Window
                 newPassword = newPw
             });
             var content = new System.Net.Http.StringContent(payload, System.Text.Encoding.UTF8, "application/json");
-            var response = await httpClient.PostAsync("http://203.0.113.10:8081/api/auth/change_password", content);
+            var response = await httpClient.PostAsync($"http://{SettingsManager.Current.ServerAddress}:8081/api/auth/change_password", content);
             var result = await response.Content.ReadAsStringAsync();
             if (response.IsSuccessStatusCode)
             {
@@ -304,7 +305,7 @@ public partial class MainWindow : Window
             httpClient.DefaultRequestHeaders.Add("Authorization", "YOUR_API_KEY");
             var payload = System.Text.Json.JsonSerializer.Serialize(new { email });
             var content = new System.Net.Http.StringContent(payload, System.Text.Encoding.UTF8, "application/json");
-            var response = await httpClient.PostAsync("http://203.0.113.10:8081/api/auth/forgot_password", content);
+            var response = await httpClient.PostAsync($"http://{SettingsManager.Current.ServerAddress}:8081/api/auth/forgot_password", content);
 
             if (response.IsSuccessStatusCode)
             {
@@ -357,7 +358,7 @@ public partial class MainWindow : Window
             httpClient.DefaultRequestHeaders.Add("Authorization", "YOUR_API_KEY");
             var payload = System.Text.Json.JsonSerializer.Serialize(new { email, password });
             var content = new System.Net.Http.StringContent(payload, System.Text.Encoding.UTF8, "application/json");
-            var response = await httpClient.PostAsync("http://203.0.113.10:8081/api/auth/login", content);
+            var response = await httpClient.PostAsync($"http://{SettingsManager.Current.ServerAddress}:8081/api/auth/login", content);
             var result = await response.Content.ReadAsStringAsync();
 
             if (response.IsSuccessStatusCode)
@@ -368,7 +369,7 @@ public partial class MainWindow : Window
                 SettingsManager.Current.SavedEmail = email;
                 SettingsManager.Save();
 
-                var ircResult = await _ircClient.ConnectAsync(token, _currentHwid, "203.0.113.10", 6697);
+                var ircResult = await _ircClient.ConnectAsync(token, _currentHwid, SettingsManager.Current.ServerAddress, 6697);
                 if (ircResult.Success)
                 {
                     _licenseUsername = ircResult.Username;

@@ -71,7 +71,7 @@ namespace TorbeFen
                 var reqBody = new { username, email, password, hwid = _currentHwid };
                 var content = new StringContent(JsonSerializer.Serialize(reqBody), Encoding.UTF8, "application/json");
 
-                var response = await client.PostAsync("http://203.0.113.10:8081/api/auth/register", content);
+                var response = await client.PostAsync($"http://{SettingsManager.Current.ServerAddress}:8081/api/auth/register", content);
                 var body = await response.Content.ReadAsStringAsync();
 
                 if (response.IsSuccessStatusCode)
@@ -116,7 +116,7 @@ namespace TorbeFen
                 var reqBody = new { email = _pendingVerificationEmail, code };
                 var content = new StringContent(JsonSerializer.Serialize(reqBody), Encoding.UTF8, "application/json");
 
-                var response = await client.PostAsync("http://203.0.113.10:8081/api/auth/verify", content);
+                var response = await client.PostAsync($"http://{SettingsManager.Current.ServerAddress}:8081/api/auth/verify", content);
                 var body = await response.Content.ReadAsStringAsync();
 
                 if (response.IsSuccessStatusCode)
@@ -129,7 +129,7 @@ namespace TorbeFen
                         SettingsManager.Current.SavedEmail = _pendingVerificationEmail;
                         SettingsManager.Save();
 
-                        var authResult = await _ircClient.ConnectAsync(token, _currentHwid, "203.0.113.10", 6697);
+                        var authResult = await _ircClient.ConnectAsync(token, _currentHwid, SettingsManager.Current.ServerAddress, 6697);
                         if (authResult.Success)
                         {
                             _licenseUsername = authResult.Username;
@@ -209,7 +209,7 @@ namespace TorbeFen
                 var reqBody = new { email = _pendingResetEmail, code, new_password = newPassword };
                 var content = new StringContent(JsonSerializer.Serialize(reqBody), Encoding.UTF8, "application/json");
 
-                var response = await client.PostAsync("http://203.0.113.10:8081/api/auth/reset_password", content);
+                var response = await client.PostAsync($"http://{SettingsManager.Current.ServerAddress}:8081/api/auth/reset_password", content);
                 var body = await response.Content.ReadAsStringAsync();
 
                 if (response.IsSuccessStatusCode)

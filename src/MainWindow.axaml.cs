@@ -9,18 +9,12 @@ using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using TorbeFen.Auth;
 using TorbeFen.Network;
-using TorbeFen.ViewModels;
 using Avalonia.Threading;
 using CmlLib.Core;
 using CmlLib.Core.Auth.Microsoft;
-using TorbeFen.Native;
-using TorbeFen.Models;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using MsBox.Avalonia;
-using MsBox.Avalonia.Enums;
 
 namespace TorbeFen;
 

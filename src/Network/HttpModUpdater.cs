@@ -13,7 +13,7 @@ namespace TorbeFen.Network;
 /// </summary>
 public static class HttpModUpdater
 {
-    private const string ApiBaseUrl = "http://203.0.113.10:8081";
+    private static string ApiBaseUrl => $"http://{SettingsManager.Current.ServerAddress}:8081";
     private const string ApiSecret = "YOUR_API_SECRET";
 
     public class RemoteModInfo
