@@ -1,6 +1,7 @@
 // Stand-in for the launcher's server, chat side: TLS on 127.0.0.1:6697, framed as the launcher's
 // IrcTcpClient writes and reads (4-byte big-endian length, VarInt packet id, body).
 using System.Buffers.Binary;
+using System.Globalization;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -197,7 +198,7 @@ public class ChatServer
         bool IsUser(Client c) => c.Account == account;
         switch (words[0])
         {
-            case "mute" when words.Length > 2 && int.TryParse(words[2], out int minutes) && minutes >= 0:
+            case "mute" when words.Length > 2 && double.TryParse(words[2], CultureInfo.InvariantCulture, out double minutes) && minutes >= 0:
                 account.MutedUntilMs = minutes == 0 ? -1 : DateTimeOffset.UtcNow.AddMinutes(minutes).ToUnixTimeMilliseconds();
                 account.MuteReason = words.Length > 3 ? words[3] : "No reason given";
                 SendToAll(2, MuteText(account), IsUser);

@@ -3,6 +3,7 @@ using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
 using TorbeFen.Network;
@@ -75,6 +76,9 @@ public class MainScreenJobTests
         Assert.Equal("", input.Text);
 
         var status = window.Get<TextBlock>("MuteStatusText");
+        StandIn.Console($"mute {a} 0.05 brief");
+        await Until(() => !input.IsEnabled && status.Text!.StartsWith("Muted for 00:00:0"));
+        await Until(() => input.IsEnabled && !status.IsVisible);
         StandIn.Console($"mute {a} 5 spamming");
         await Until(() => !input.IsEnabled && status.Text!.StartsWith("Muted for 00:04:") && status.Text.EndsWith("spamming"));
         StandIn.Console($"unmute {a}");
@@ -139,7 +143,7 @@ public class MainScreenJobTests
         var microsoft = AccountManager.CurrentAccount!;
         Assert.False(microsoft.IsOffline);
         Assert.Matches("^[0-9a-f]{32}$", microsoft.UUID);
-        Assert.Equal(9, (await window.Clipboard!.GetTextAsync())!.Length);
+        Assert.Equal(9, (await window.Clipboard!.TryGetTextAsync())!.Length);
         Assert.Equal($"● {microsoft.Username} (Microsoft)", Row(0, 0).Content);
 
         Row(1, 0).Press();
@@ -174,7 +178,7 @@ public class MainScreenJobTests
         window.Get<Button>("PlayButton").Press();
         await Until(() => log != null && !window.IsVisible, 60);
         var text = log!.Get<TextBox>("LogTextBox");
-        await Until(() => log.Get<TextBlock>("ExitCodeText").Text == "Exit code: 0" && text.Text!.Contains("Stopping!"), 60);
+        await Until(() => log!.Get<TextBlock>("ExitCodeText").Text == "Exit code: 0" && text.Text!.Contains("Stopping!"), 60);
         foreach (var expected in new[]
         {
             "[Render thread/INFO]: Setting user: Alex", "maximum heap -Xmx1536M", "Found mod file Belnorel.jar", "Launcher token passed",
@@ -184,8 +188,46 @@ public class MainScreenJobTests
         Assert.DoesNotContain("log4j", text.Text);
 
         await Until(() => window.IsVisible && window.Get<TextBlock>("PlayStatusText").Text == "Game closed.");
-        log.Close();
+        log!.Close();
         Close(window);
+    }
+
+    [AvaloniaFact]
+    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+    public async Task StartupSoundPlays_AndTheWebButtonsOpenTheBrowser_AFailureDoingNothing()
+    {
+        string bin = Directory.CreateTempSubdirectory().FullName, calls = Path.Combine(bin, "calls");
+        foreach (var tool in new[] { "aplay", "xdg-open" })
+        {
+            File.WriteAllText(Path.Combine(bin, tool), $"#!/bin/sh\necho {tool} \"$@\" >> {calls}\n");
+            File.SetUnixFileMode(Path.Combine(bin, tool), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        }
+        string path = Environment.GetEnvironmentVariable("PATH")!;
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        SettingsManager.Current.IsMuted = false;
+        try
+        {
+            var window = await SignedIn();
+            SettingsManager.Current.IsMuted = true;
+            window.ClickText("Website");
+            window.ClickText("Community");
+            await Until(() => File.Exists(calls) && File.ReadAllLines(calls).Length == 3);
+            Assert.Equal(new[]
+            {
+                "aplay -q " + Path.Combine(Path.GetTempPath(), "belnorel_startup.wav"),
+                "xdg-open https://invite.example/community", "xdg-open https://website.example/"
+            }, File.ReadAllLines(calls).Order());
+
+            Environment.SetEnvironmentVariable("PATH", bin + "/none");
+            window.ClickText("Website");
+            Assert.True(window.IsVisible);
+            Close(window);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            SettingsManager.Current.IsMuted = true;
+        }
     }
 
     [AvaloniaFact]
