@@ -40,7 +40,7 @@ public class MainScreenJobTests
         try
         {
             var outdated = await SignedIn();
-            Assert.True(outdated.Get<Control>("UpdateRequiredPanel").IsVisible);
+            await Until(() => outdated.Get<Control>("UpdateRequiredPanel").IsVisible && outdated.Get<Control>("MainPanel").IsVisible);
             Close(outdated);
         }
         finally
