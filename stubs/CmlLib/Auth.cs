@@ -32,10 +32,7 @@ namespace CmlLib.Core.Auth
 
 namespace XboxAuthNet.Game.Accounts
 {
-    public interface IXboxGameAccount
-    {
-        string Identifier { get; }
-    }
+    public interface IXboxGameAccount { }
 }
 
 namespace CmlLib.Core.Auth.Microsoft.Sessions
@@ -49,7 +46,6 @@ namespace CmlLib.Core.Auth.Microsoft.Sessions
     public class JEGameAccount : IXboxGameAccount
     {
         public JEProfile? Profile { get; set; }
-        public string Identifier => Profile?.UUID ?? "";
     }
 }
 
