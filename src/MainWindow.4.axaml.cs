@@ -127,7 +127,7 @@ public partial class MainWindow : Window
     private void ShowMainPanel()
     {
         ProfileNameText.Text = _licenseUsername;
-        ProfileRankText.Text = RankTitle(_licenseRankId);
+        ProfileRankText.Text = IrcTcpClient.RankTitle(_licenseRankId);
         ProfileRankText.Foreground = RankBrush(_licenseRankId);
         RefreshAccountsList();
         ShowPanel(MainPanel);
@@ -203,14 +203,6 @@ public partial class MainWindow : Window
 
     #region Chat
 
-    private static string RankTitle(byte rankId) => rankId switch
-    {
-        3 => "CONSOLE",
-        2 => "STAFF",
-        1 => "ELITE",
-        _ => "FREE"
-    };
-
     private static IBrush RankBrush(byte rankId) => new SolidColorBrush(Color.Parse(rankId switch
     {
         3 => "#FF5555",
@@ -222,7 +214,7 @@ public partial class MainWindow : Window
     private void AddChatMessageToUI(IrcMessage msg)
     {
         var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-        header.Children.Add(new TextBlock { Text = RankTitle(msg.RankId), FontSize = 9, FontWeight = FontWeight.Bold, Foreground = RankBrush(msg.RankId), VerticalAlignment = VerticalAlignment.Center });
+        header.Children.Add(new TextBlock { Text = IrcTcpClient.RankTitle(msg.RankId), FontSize = 9, FontWeight = FontWeight.Bold, Foreground = RankBrush(msg.RankId), VerticalAlignment = VerticalAlignment.Center });
         header.Children.Add(new TextBlock { Text = msg.Sender, FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = new SolidColorBrush(Color.Parse("#EEDDDD")) });
         header.Children.Add(new TextBlock { Text = msg.Timestamp, FontSize = 10, Foreground = new SolidColorBrush(Color.Parse("#886666")), VerticalAlignment = VerticalAlignment.Center });
 

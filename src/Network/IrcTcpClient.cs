@@ -307,11 +307,7 @@ public class IrcTcpClient : IDisposable
             var parts = u.Split(':');
             if (parts.Length == 2 && byte.TryParse(parts[1], out byte rank))
             {
-                string title = "FREE";
-                if (rank == 3) title = "CONSOLE";
-                else if (rank == 2) title = "STAFF";
-                else if (rank == 1) title = "ELITE";
-                parsedUsers.Add($"[{title}] {parts[0]}");
+                parsedUsers.Add($"[{RankTitle(rank)}] {parts[0]}");
             }
             else
             {
@@ -325,6 +321,15 @@ public class IrcTcpClient : IDisposable
             _onlineUsers.AddRange(parsedUsers);
         }
         OnUserListUpdated?.Invoke(parsedUsers, _onlineCount);
+    }
+
+    public static string RankTitle(byte rank)
+    {
+        string title = "FREE";
+        if (rank == 3) title = "CONSOLE";
+        else if (rank == 2) title = "STAFF";
+        else if (rank == 1) title = "ELITE";
+        return title;
     }
 
     public async Task SendChatMessageAsync(string message)

@@ -16,6 +16,7 @@ public class ChatServer
 {
     static readonly byte[] SharedSecret = Encoding.UTF8.GetBytes("YOUR_SHARED_SECRET");
     const int HistorySize = 50, RateLimitCount = 5, RateLimitWindowMs = 5000;
+    const string Usage = "Usage: say <text> | mute <user> <minutes> <reason> | unmute <user> | clear | purge <user> | rank <user> <0-3>";
 
     readonly AccountStore _accounts;
     readonly X509Certificate2 _certificate;
@@ -194,7 +195,7 @@ public class ChatServer
             return "Chat cleared.";
         }
         var account = words.Length > 1 ? _accounts.ByName(words[1]) : null;
-        if (account == null) return "Usage: say <text> | mute <user> <minutes> <reason> | unmute <user> | clear | purge <user> | rank <user> <0-3>";
+        if (account == null) return Usage;
         bool IsUser(Client c) => c.Account == account;
         switch (words[0])
         {
@@ -216,7 +217,7 @@ public class ChatServer
                 BroadcastOnlineList();
                 return $"{account.Username} is now rank {rank}.";
         }
-        return "Usage: say <text> | mute <user> <minutes> <reason> | unmute <user> | clear | purge <user> | rank <user> <0-3>";
+        return Usage;
     }
 
     static void WriteMessage(MemoryStream body, (string Sender, string Text, string Time, byte Rank) message)
