@@ -186,10 +186,10 @@ namespace TorbeFen
                         // active one.
                         _store.Accounts.Add(old);
                         _store.ActiveIndex = 0;
-                        SaveStore();
-                        // The old file is deleted only after SaveStore has run. A failed delete is
-                        // ignored.
-                        try { File.Delete(LegacyAccountFile); } catch { }
+                        // The old file is deleted only after SaveStore has written the new one. A
+                        // failed delete is ignored.
+                        if (SaveStore())
+                            try { File.Delete(LegacyAccountFile); } catch { }
                     }
                 }
             }
@@ -197,9 +197,9 @@ namespace TorbeFen
         }
 
         /// <summary>
-        /// All errors are swallowed, so callers never learn whether the write happened.
+        /// All errors are swallowed; the result tells whether the write happened.
         /// </summary>
-        static void SaveStore()
+        static bool SaveStore()
         {
             try
             {
@@ -207,8 +207,9 @@ namespace TorbeFen
                 string json = JsonSerializer.Serialize(_store, new JsonSerializerOptions { WriteIndented = true });
                 byte[] encrypted = DataProtectionHelper.Protect(Encoding.UTF8.GetBytes(json));
                 File.WriteAllBytes(AccountFile, encrypted);
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         public static void SelectAccount(int index)
@@ -482,7 +483,7 @@ namespace TorbeFen
                             Arguments = $"-q \"{tempPath}\"",
                             UseShellExecute = false,
                             CreateNoWindow = true
-                        });
+                        })?.Dispose();
                     }
                     else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                     {
@@ -494,7 +495,7 @@ namespace TorbeFen
                             Arguments = $"\"{tempPath}\"",
                             UseShellExecute = false,
                             CreateNoWindow = true
-                        });
+                        })?.Dispose();
                     }
                 }
                 catch { /* Silent fail for audio */ }

@@ -34,7 +34,8 @@ public partial class LogWindow : Window
 
         process.ErrorDataReceived += (_, e) =>
         {
-            if (e.Data != null) AppendLog($"[ERR] {e.Data}");
+            // Error lines are never log4j XML, so they skip the XML buffer and show at once.
+            if (e.Data != null) AppendTextToUi($"[ERR] {e.Data}");
         };
 
         process.EnableRaisingEvents = true;
@@ -61,7 +62,7 @@ public partial class LogWindow : Window
 
                 ExitCodeText.Text = $"Exit code: {code}";
 
-                AppendLog($"\n=== Game process exited with code {code} ===");
+                AppendTextToUi($"\n=== Game process exited with code {code} ===");
             });
         };
         
@@ -73,8 +74,7 @@ public partial class LogWindow : Window
 
     /// <summary>
     /// Folds multi-line log4j XML event records into one readable entry; other lines pass through
-    /// unchanged. Called from output and error reader threads, so the buffer fields are shared
-    /// state between them.
+    /// unchanged. Called from the output reader thread only, so the buffer fields have one writer.
     /// </summary>
     public void AppendLog(string line)
     {

@@ -80,7 +80,7 @@ public partial class MainWindow : Window
         try
         {
             using var httpClient = new System.Net.Http.HttpClient() { Timeout = TimeSpan.FromSeconds(5) };
-            var json = await httpClient.GetStringAsync($"http://{SettingsManager.Current.ServerAddress}:8081/client_changelog.json");
+            var json = await httpClient.GetStringAsync($"https://{SettingsManager.Current.ServerAddress}:8081/client_changelog.json");
 
             using var doc = System.Text.Json.JsonDocument.Parse(json);
             
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
                 newPassword = newPw
             });
             var content = new System.Net.Http.StringContent(payload, System.Text.Encoding.UTF8, "application/json");
-            var response = await httpClient.PostAsync($"http://{SettingsManager.Current.ServerAddress}:8081/api/auth/change_password", content);
+            var response = await httpClient.PostAsync($"https://{SettingsManager.Current.ServerAddress}:8081/api/auth/change_password", content);
             var result = await response.Content.ReadAsStringAsync();
             if (response.IsSuccessStatusCode)
             {
@@ -305,7 +305,7 @@ public partial class MainWindow : Window
             httpClient.DefaultRequestHeaders.Add("Authorization", "YOUR_API_KEY");
             var payload = System.Text.Json.JsonSerializer.Serialize(new { email });
             var content = new System.Net.Http.StringContent(payload, System.Text.Encoding.UTF8, "application/json");
-            var response = await httpClient.PostAsync($"http://{SettingsManager.Current.ServerAddress}:8081/api/auth/forgot_password", content);
+            var response = await httpClient.PostAsync($"https://{SettingsManager.Current.ServerAddress}:8081/api/auth/forgot_password", content);
 
             if (response.IsSuccessStatusCode)
             {
@@ -358,7 +358,7 @@ public partial class MainWindow : Window
             httpClient.DefaultRequestHeaders.Add("Authorization", "YOUR_API_KEY");
             var payload = System.Text.Json.JsonSerializer.Serialize(new { email, password });
             var content = new System.Net.Http.StringContent(payload, System.Text.Encoding.UTF8, "application/json");
-            var response = await httpClient.PostAsync($"http://{SettingsManager.Current.ServerAddress}:8081/api/auth/login", content);
+            var response = await httpClient.PostAsync($"https://{SettingsManager.Current.ServerAddress}:8081/api/auth/login", content);
             var result = await response.Content.ReadAsStringAsync();
 
             if (response.IsSuccessStatusCode)

@@ -71,7 +71,7 @@ namespace TorbeFen
                 var reqBody = new { username, email, password, hwid = _currentHwid };
                 var content = new StringContent(JsonSerializer.Serialize(reqBody), Encoding.UTF8, "application/json");
 
-                var response = await client.PostAsync($"http://{SettingsManager.Current.ServerAddress}:8081/api/auth/register", content);
+                var response = await client.PostAsync($"https://{SettingsManager.Current.ServerAddress}:8081/api/auth/register", content);
                 var body = await response.Content.ReadAsStringAsync();
 
                 if (response.IsSuccessStatusCode)
@@ -116,7 +116,7 @@ namespace TorbeFen
                 var reqBody = new { email = _pendingVerificationEmail, code };
                 var content = new StringContent(JsonSerializer.Serialize(reqBody), Encoding.UTF8, "application/json");
 
-                var response = await client.PostAsync($"http://{SettingsManager.Current.ServerAddress}:8081/api/auth/verify", content);
+                var response = await client.PostAsync($"https://{SettingsManager.Current.ServerAddress}:8081/api/auth/verify", content);
                 var body = await response.Content.ReadAsStringAsync();
 
                 if (response.IsSuccessStatusCode)
@@ -209,7 +209,7 @@ namespace TorbeFen
                 var reqBody = new { email = _pendingResetEmail, code, new_password = newPassword };
                 var content = new StringContent(JsonSerializer.Serialize(reqBody), Encoding.UTF8, "application/json");
 
-                var response = await client.PostAsync($"http://{SettingsManager.Current.ServerAddress}:8081/api/auth/reset_password", content);
+                var response = await client.PostAsync($"https://{SettingsManager.Current.ServerAddress}:8081/api/auth/reset_password", content);
                 var body = await response.Content.ReadAsStringAsync();
 
                 if (response.IsSuccessStatusCode)

@@ -169,10 +169,10 @@ public class ParticleBackground : Control
             orb.X += orb.SpeedX;
             orb.Y += orb.SpeedY;
 
-            // Soft bounce
-            if (orb.X < -orb.Radius || orb.X > w + orb.Radius)
+            // Soft bounce, only while heading further out, so an orb left outside comes back
+            if (orb.X < -orb.Radius && orb.SpeedX < 0 || orb.X > w + orb.Radius && orb.SpeedX > 0)
                 orb.SpeedX *= -1;
-            if (orb.Y < -orb.Radius || orb.Y > h + orb.Radius)
+            if (orb.Y < -orb.Radius && orb.SpeedY < 0 || orb.Y > h + orb.Radius && orb.SpeedY > 0)
                 orb.SpeedY *= -1;
         }
     }

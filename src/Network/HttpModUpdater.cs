@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
@@ -13,7 +14,7 @@ namespace TorbeFen.Network;
 /// </summary>
 public static class HttpModUpdater
 {
-    private static string ApiBaseUrl => $"http://{SettingsManager.Current.ServerAddress}:8081";
+    private static string ApiBaseUrl => $"https://{SettingsManager.Current.ServerAddress}:8081";
     private const string ApiSecret = "YOUR_API_SECRET";
 
     public class RemoteModInfo
@@ -114,7 +115,7 @@ public static class HttpModUpdater
 
             var reqDown = new HttpRequestMessage(HttpMethod.Get, $"{ApiBaseUrl}/api/mods/download?file={Uri.EscapeDataString(mod.name)}");
             reqDown.Headers.Add("Authorization", ApiSecret);
-            var resp = await _http.SendAsync(reqDown, HttpCompletionOption.ResponseHeadersRead);
+            using var resp = await _http.SendAsync(reqDown, HttpCompletionOption.ResponseHeadersRead);
             if (!resp.IsSuccessStatusCode)
             {
                 onStatus?.Invoke($"Failed to download {mod.name}, skipping...");
@@ -123,6 +124,7 @@ public static class HttpModUpdater
 
             using var stream = await resp.Content.ReadAsStreamAsync();
             using var fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None);
+            using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
 
             byte[] buffer = new byte[81920];
             long totalRead = 0;
@@ -133,6 +135,7 @@ public static class HttpModUpdater
             {
                 totalRead += bytesRead;
                 await fileStream.WriteAsync(buffer, 0, bytesRead);
+                sha.AppendData(buffer, 0, bytesRead);
 
                 if (mod.size > 0 && onProgress != null)
                 {
@@ -146,6 +149,13 @@ public static class HttpModUpdater
             }
 
             fileStream.Close();
+            // A file that does not match the hash the server lists is removed, not installed.
+            if (!string.IsNullOrEmpty(mod.sha256) && !Convert.ToHexString(sha.GetHashAndReset()).Equals(mod.sha256, StringComparison.OrdinalIgnoreCase))
+            {
+                File.Delete(localPath);
+                onStatus?.Invoke($"{mod.name} does not match its hash, skipping...");
+                continue;
+            }
             localMeta[mod.name] = mod.sha256 ?? "";
 
             // WATERMARK INJECTION: embed the user's username in the jar.

@@ -178,6 +178,7 @@ public class IrcTcpClient : IDisposable
             else
             {
                 string errorMsg = NettyStreamHelper.ReadUtf(ms);
+                Disconnect();
                 return new AuthResult { Success = false, ErrorMessage = errorMsg, RawHwid = sessionToken };
             }
         }

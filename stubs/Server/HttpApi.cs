@@ -1,9 +1,14 @@
-// Stand-in for the launcher's server, HTTP side on 127.0.0.1:8081: accounts, the changelog and the mods.
+// Stand-in for the launcher's server, HTTPS side on 127.0.0.1:8081: accounts, the changelog and the mods.
 // Mail can't be had here, so the codes it would e-mail are printed on its console.
 using System.Net;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 
 namespace BelnorelServer;
 
@@ -23,38 +28,37 @@ public class HttpApi
         _modsDir = Path.Combine(dataDir, "mods");
     }
 
-    public async Task RunAsync()
+    /// <summary>Listens with the chat's certificate; returns once it is listening.</summary>
+    public async Task StartAsync(X509Certificate2 certificate)
     {
-        var listener = new HttpListener();
-        listener.Prefixes.Add("http://127.0.0.1:8081/");
-        listener.Start();
-        while (true)
-        {
-            var context = await listener.GetContextAsync();
-            _ = Task.Run(() => HandleAsync(context));
-        }
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, 8081, listen => listen.UseHttps(certificate)));
+        var app = builder.Build();
+        app.Run(HandleAsync);
+        await app.StartAsync();
     }
 
-    async Task HandleAsync(HttpListenerContext context)
+    async Task HandleAsync(HttpContext context)
     {
         var request = context.Request;
         var response = context.Response;
         try
         {
-            string path = request.Url!.AbsolutePath;
-            string key = request.Headers["Authorization"] ?? "";
+            string path = request.Path.Value ?? "";
+            string key = request.Headers.Authorization.ToString();
             (int status, string type, byte[] body) result;
-            if (request.HttpMethod == "GET" && path == "/client_changelog.json")
+            if (request.Method == "GET" && path == "/client_changelog.json")
                 result = (200, "application/json", await File.ReadAllBytesAsync(Path.Combine(_dataDir, "changelog.json")));
             else if (path.StartsWith("/api/mods/") && key != ApiSecret || path.StartsWith("/api/auth/") && key != ApiKey)
                 result = Text(401, "Unauthorized.");
-            else if (request.HttpMethod == "GET" && path == "/api/mods/list")
+            else if (request.Method == "GET" && path == "/api/mods/list")
                 result = Json(200, ListMods());
-            else if (request.HttpMethod == "GET" && path == "/api/mods/download")
-                result = Download(request.QueryString["file"] ?? "");
-            else if (request.HttpMethod == "POST" && path.StartsWith("/api/auth/"))
+            else if (request.Method == "GET" && path == "/api/mods/download")
+                result = Download(request.Query["file"].ToString());
+            else if (request.Method == "POST" && path.StartsWith("/api/auth/"))
             {
-                using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
+                using var reader = new StreamReader(request.Body, Encoding.UTF8);
                 using var json = JsonDocument.Parse(await reader.ReadToEndAsync());
                 result = Auth(path["/api/auth/".Length..], json.RootElement);
             }
@@ -63,16 +67,12 @@ public class HttpApi
 
             response.StatusCode = result.status;
             response.ContentType = result.type;
-            await response.OutputStream.WriteAsync(result.body);
+            await response.Body.WriteAsync(result.body);
         }
         catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException)
         {
             response.StatusCode = 400;
-            await response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes("Bad request."));
-        }
-        finally
-        {
-            response.Close();
+            await response.Body.WriteAsync(Encoding.UTF8.GetBytes("Bad request."));
         }
     }
 

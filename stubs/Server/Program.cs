@@ -1,4 +1,4 @@
-// Stand-in for the launcher's own server, which can't be had here: HTTP on 127.0.0.1:8081 (accounts,
+// Stand-in for the launcher's own server, which can't be had here: HTTPS on 127.0.0.1:8081 (accounts,
 // changelog, mods) and TLS chat on 127.0.0.1:6697. Accounts live in memory while it runs.
 // Usage: BelnorelServerStandIn [dataDir (changelog.json, mods/)] [certDir (server.crt, server.key)]
 // Console commands drive the chat: say, mute, unmute, clear, purge, rank.
@@ -21,9 +21,9 @@ var accounts = new AccountStore();
 var certificate = X509Certificate2.CreateFromPemFile(Path.Combine(certDir, "server.crt"), Path.Combine(certDir, "server.key"));
 var chat = new ChatServer(accounts, certificate);
 var http = new HttpApi(accounts, dataDir);
-_ = Task.Run(http.RunAsync).ContinueWith(t => Console.WriteLine("HTTP stopped: " + t.Exception?.GetBaseException().Message));
+await http.StartAsync(certificate);
 _ = Task.Run(chat.RunAsync).ContinueWith(t => Console.WriteLine("Chat stopped: " + t.Exception?.GetBaseException().Message));
-Console.WriteLine($"Stand-in server ready: http://127.0.0.1:8081 and chat on 127.0.0.1:6697 (data: {dataDir})");
+Console.WriteLine($"Stand-in server ready: https://127.0.0.1:8081 and chat on 127.0.0.1:6697 (data: {dataDir})");
 
 while (Console.ReadLine() is { } line)
     if (chat.Command(line) is { Length: > 0 } answer) Console.WriteLine(answer);

@@ -39,8 +39,11 @@ public class MainScreenJobTests
         File.WriteAllText(file, "[{\"version\":\"1.5.0\",\"date\":\"2026-09-01\",\"summary\":\"\",\"changes\":[]}," + original.TrimStart()[1..]);
         try
         {
-            var outdated = await SignedIn();
-            await Until(() => outdated.Get<Control>("UpdateRequiredPanel").IsVisible && outdated.Get<Control>("MainPanel").IsVisible);
+            string name = NewName();
+            var outdated = Launcher(await CreateAccount(name, name + "@test.example"));
+            // The panel stays once the sign-in has synced the mods, whichever of the two ends first.
+            await Until(() => outdated.Get<Control>("UpdateRequiredPanel").IsVisible
+                && outdated.Get<TextBlock>("PlayStatusText").Text is { } status && (status.EndsWith("up to date.") || status.EndsWith("already current.")));
             Close(outdated);
         }
         finally

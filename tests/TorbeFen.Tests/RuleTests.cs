@@ -1,6 +1,10 @@
+using System.Diagnostics;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -33,6 +37,11 @@ public class RuleTests
         AccountManager.LoadSaved();
         File.Delete(file);
         File.WriteAllText(legacy, "{\"Username\":\"Old\",\"UUID\":\"abc\",\"AccessToken\":\"offline\"}");
+        // While the new file can't be written, the old one is kept.
+        Directory.CreateDirectory(file);
+        AccountManager.LoadSaved();
+        Assert.True(File.Exists(legacy));
+        Directory.Delete(file);
         AccountManager.LoadSaved();
         Assert.Equal(("Old", true), (AccountManager.CurrentAccount!.Username, AccountManager.CurrentAccount.IsOffline));
         Assert.False(File.Exists(legacy));
@@ -57,20 +66,23 @@ public class RuleTests
     }
 
     [Fact]
-    public async Task ModSync_SkipsNamesThatLeaveTheModsFolder_AndRaisesServerErrors()
+    public async Task ModSync_SkipsNamesThatLeaveTheModsFolder_AndFilesThatDoNotMatchTheirHash_AndRaisesServerErrors()
     {
         // A server of the test's own on another loopback address sends what the stand-in never would.
-        using var fake = new HttpListener();
-        fake.Prefixes.Add("http://127.0.0.2:8081/");
+        using var certificate = X509Certificate2.CreateFromPemFile(Path.Combine(Root, "stubs/Server/certs/server.crt"), Path.Combine(Root, "stubs/Server/certs/server.key"));
+        var fake = new TcpListener(IPAddress.Parse("127.0.0.2"), 8081);
         fake.Start();
         var serve = Task.Run(async () =>
         {
-            foreach (var (status, body) in new[] { (200, "[{\"name\":\"../escaped.jar\",\"size\":4,\"sha256\":\"00\"}]"), (500, "database down") })
+            string list = "[{\"name\":\"../escaped.jar\",\"size\":4,\"sha256\":\"00\"},{\"name\":\"altered.jar\",\"size\":4,\"sha256\":\"00\"}]";
+            foreach (var (status, body) in new[] { (200, list), (200, "data"), (500, "database down") })
             {
-                var context = await fake.GetContextAsync();
-                context.Response.StatusCode = status;
-                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
-                context.Response.Close();
+                using var client = await fake.AcceptTcpClientAsync();
+                using var tls = new SslStream(client.GetStream());
+                await tls.AuthenticateAsServerAsync(certificate);
+                var request = new StreamReader(tls);
+                while (await request.ReadLineAsync() is { Length: > 0 }) { }
+                await tls.WriteAsync(Encoding.UTF8.GetBytes($"HTTP/1.1 {status} X\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n{body}"));
             }
         });
         SettingsManager.Current.ServerAddress = "127.0.0.2";
@@ -80,6 +92,8 @@ public class RuleTests
             await HttpModUpdater.SyncModsAsync("Tester", statuses.Add);
             Assert.Contains("Invalid mod name ../escaped.jar, skipping...", statuses);
             Assert.False(File.Exists(Path.Combine(LauncherDir, ".belnorel/escaped.jar")));
+            Assert.Contains("altered.jar does not match its hash, skipping...", statuses);
+            Assert.False(File.Exists(Path.Combine(LauncherDir, ".belnorel/mods/altered.jar")));
             var error = await Assert.ThrowsAsync<Exception>(() => HttpModUpdater.SyncModsAsync("Tester"));
             Assert.Equal("Server returned InternalServerError: database down", error.Message);
             await serve;
@@ -87,6 +101,7 @@ public class RuleTests
         finally
         {
             SettingsManager.Current.ServerAddress = "127.0.0.1";
+            fake.Stop();
         }
     }
 
@@ -106,7 +121,7 @@ public class RuleTests
     }
 
     [AvaloniaFact]
-    public void LogWindow_FoldsAnEventWithItsThrowable_DropsATruncatedOne_AndSwallowsAStrayClosingTag()
+    public async Task LogWindow_FoldsAnEventWithItsThrowable_DropsATruncatedOne_SwallowsAStrayClosingTag_AndShowsTheEndOfAGameThatDiesMidEvent()
     {
         var log = new LogWindow();
         foreach (var line in new[]
@@ -125,6 +140,12 @@ public class RuleTests
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("[Worker/ERROR]: Crashed\n    java.lang.Error: boom\n    \tat A.b(A.java:1)\nplain line\n", log.Get<TextBox>("LogTextBox").Text);
         Assert.Equal("2 lines", log.Get<TextBlock>("LineCountText").Text);
+
+        var crashed = new LogWindow();
+        var game = new ProcessStartInfo("sh", ["-c", "echo '<log4j:Event level=\"INFO\" thread=\"main\">'; sleep 0.3; echo boom >&2; exit 3"]) { RedirectStandardOutput = true, RedirectStandardError = true };
+        crashed.AttachToProcess(Process.Start(game)!);
+        // The error line and the exit notice show although the event never ended.
+        await Until(() => crashed.Get<TextBox>("LogTextBox").Text is { } text && text.Contains("[ERR] boom\n") && text.Contains("=== Game process exited with code 3 ==="), 5);
     }
 
     [AvaloniaFact]

@@ -99,7 +99,7 @@ public static class StandIn
 
     public static HttpClient Http()
     {
-        var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8081") };
+        var http = new HttpClient { BaseAddress = new Uri("https://127.0.0.1:8081") };
         http.DefaultRequestHeaders.Add("Authorization", "YOUR_API_KEY");
         return http;
     }
