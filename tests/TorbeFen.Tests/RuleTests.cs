@@ -69,7 +69,7 @@ public class RuleTests
     public async Task ModSync_SkipsNamesThatLeaveTheModsFolder_AndFilesThatDoNotMatchTheirHash_AndRaisesServerErrors()
     {
         // A server of the test's own on another loopback address sends what the stand-in never would.
-        using var certificate = X509Certificate2.CreateFromPemFile(Path.Combine(Root, "stubs/Server/certs/server.crt"), Path.Combine(Root, "stubs/Server/certs/server.key"));
+        using var certificate = X509Certificate2.CreateFromPemFile(Path.Combine(CertDir, "server.crt"), Path.Combine(CertDir, "server.key"));
         var fake = new TcpListener(IPAddress.Parse("127.0.0.2"), 8081);
         fake.Start();
         var serve = Task.Run(async () =>

@@ -25,6 +25,7 @@ namespace TorbeFen.Tests;
 public static class StandIn
 {
     public static readonly string Root = FindRoot();
+    public static readonly string CertDir = Path.Combine(Root, "stubs/Server/certs");
     public static readonly string DataDir = Path.Combine(Path.GetTempPath(), "belnorel-server-" + Guid.NewGuid().ToString("N"));
     public static readonly string LauncherDir = Path.Combine(Path.GetTempPath(), "belnorel-launcher-" + Guid.NewGuid().ToString("N"));
     static readonly List<string> Output = new();
@@ -71,7 +72,7 @@ public static class StandIn
         }
         string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-        foreach (var arg in new[] { Path.Combine(Root, "stubs/Server/bin", configuration, "net10.0/BelnorelServerStandIn.dll"), DataDir, Path.Combine(Root, "stubs/Server/certs") })
+        foreach (var arg in new[] { Path.Combine(Root, "stubs/Server/bin", configuration, "net10.0/BelnorelServerStandIn.dll"), DataDir, CertDir })
             start.ArgumentList.Add(arg);
         _server = Process.Start(start)!;
         _server.OutputDataReceived += (_, e) => { if (e.Data != null) lock (Output) Output.Add(e.Data); };
